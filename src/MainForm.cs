@@ -900,7 +900,7 @@ namespace ConvolutionPlayer {
                         // 再生可能にする
                         m_mf.groupBoxIr.Enabled = true;
                         m_mf.groupBoxSource.Enabled = true;
-                        m_mf.groupBoxOutput.Enabled = true;
+                        m_mf.textBoxOutput.Enabled = true;
                         m_mf.buttonOutput.Enabled = true;
                         m_mf.numericUpDownVolume.Enabled = true;
                     }));
@@ -916,7 +916,7 @@ namespace ConvolutionPlayer {
                     // 再生可能にする
                     m_mf.groupBoxIr.Enabled = true;
                     m_mf.groupBoxSource.Enabled = true;
-                    m_mf.groupBoxOutput.Enabled = true;
+                    m_mf.textBoxOutput.Enabled = true;
                     m_mf.buttonOutput.Enabled = true;
                     m_mf.numericUpDownVolume.Enabled = true;
                 }));

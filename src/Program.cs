@@ -1,0 +1,14 @@
+using System;
+using System.Windows.Forms;
+
+namespace ConvolutionPlayer {
+    static class Program {
+        /// <summary>
+        /// アプリケーションのメイン エントリ ポイント
+        /// </summary>
+        [STAThread]
+        static void Main() {
+            Application.Run(new MainForm());
+        }
+    }
+}

@@ -825,7 +825,7 @@ namespace ConvolutionPlayer {
                         }
 
                         File.Copy(prevPath, m_outputFile, true);
-                        this.m_imageViewInfo.CreateWaveImageInfo(m_outputFile, ImageViewInfo.WaveType.IMPULSE);
+                        this.m_imageViewInfo.CreateWaveImageInfo(m_outputFile, ImageViewInfo.WaveType.COMVOLUTION);
                     }
                 }
 

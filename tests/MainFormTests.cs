@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using KLabAudio;
 using Xunit;
@@ -151,6 +152,11 @@ namespace ConvolutionPlayer.Tests {
                     if (isNormalize) {
                         Assert.InRange(peak, 1 - 1e-4f, 1 + 1e-4f);
                     }
+
+                    // 畳込み結果は畳込みのイメージに描き、インパルスのイメージは残す
+                    var info = (MainForm.ImageViewInfo)typeof(MainForm).GetField("m_imageViewInfo", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                    Assert.Equal(2, info.NPrevCh);
+                    Assert.Equal(1, info.NCh);
                 }
                 form.Close();
             }

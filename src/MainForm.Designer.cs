@@ -24,7 +24,7 @@ namespace ConvolutionPlayer {
             this.pictureBoxImageView = new System.Windows.Forms.PictureBox();
             this.buttonIrPostPreview = new System.Windows.Forms.Button();
             this.listViewIr = new System.Windows.Forms.ListView();
-            this.labelCoeefect = new System.Windows.Forms.Label();
+            this.labelIr = new System.Windows.Forms.Label();
             this.buttonIr = new System.Windows.Forms.Button();
             this.groupBoxOutput = new System.Windows.Forms.GroupBox();
             this.textBoxOutput = new System.Windows.Forms.TextBox();
@@ -125,7 +125,7 @@ namespace ConvolutionPlayer {
             this.groupBoxIr.Controls.Add(this.pictureBoxImageView);
             this.groupBoxIr.Controls.Add(this.buttonIrPostPreview);
             this.groupBoxIr.Controls.Add(this.listViewIr);
-            this.groupBoxIr.Controls.Add(this.labelCoeefect);
+            this.groupBoxIr.Controls.Add(this.labelIr);
             this.groupBoxIr.Controls.Add(this.buttonIr);
             this.groupBoxIr.Location = new System.Drawing.Point(12, 180);
             this.groupBoxIr.Name = "groupBoxIr";
@@ -197,14 +197,14 @@ namespace ConvolutionPlayer {
             this.listViewIr.View = System.Windows.Forms.View.List;
             this.listViewIr.SelectedIndexChanged += new System.EventHandler(this.listViewIr_SelectedIndexChanged);
             // 
-            // labelCoeefect
+            // labelIr
             // 
-            this.labelCoeefect.AutoSize = true;
-            this.labelCoeefect.Location = new System.Drawing.Point(6, 15);
-            this.labelCoeefect.Name = "labelCoeefect";
-            this.labelCoeefect.Size = new System.Drawing.Size(140, 12);
-            this.labelCoeefect.TabIndex = 0;
-            this.labelCoeefect.Text = "Impulse Response Folder :";
+            this.labelIr.AutoSize = true;
+            this.labelIr.Location = new System.Drawing.Point(6, 15);
+            this.labelIr.Name = "labelIr";
+            this.labelIr.Size = new System.Drawing.Size(140, 12);
+            this.labelIr.TabIndex = 0;
+            this.labelIr.Text = "Impulse Response Folder :";
             // 
             // buttonIr
             // 
@@ -349,7 +349,7 @@ namespace ConvolutionPlayer {
         private System.Windows.Forms.PictureBox pictureBoxImageView;
         private System.Windows.Forms.Button buttonIrPostPreview;
         private System.Windows.Forms.ListView listViewIr;
-        private System.Windows.Forms.Label labelCoeefect;
+        private System.Windows.Forms.Label labelIr;
         private System.Windows.Forms.Button buttonIr;
         private System.Windows.Forms.GroupBox groupBoxOutput;
         private System.Windows.Forms.Button buttonOutput;

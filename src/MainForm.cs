@@ -288,7 +288,7 @@ namespace ConvolutionPlayer {
 
         private static MainForm m_mf;                                                    // 自分のインスタンスをスタティック変数で保持
 
-        private Pen m_guagePen = new Pen(Color.Cyan);
+        private Pen m_gaugePen = new Pen(Color.Cyan);
         private Pen[][] m_aWavPen =
         {
                 new Pen[] {
@@ -337,7 +337,7 @@ namespace ConvolutionPlayer {
         private string m_prevTempPath = "";
         private string m_outputFile = "";
         private bool m_isSrcPreview = false;
-        private bool m_isNormalze = false;
+        private bool m_isNormalize = false;
 
         private IntPtr m_pUnmanagedPrevPlayInfo = IntPtr.Zero;
         private object m_prevUpdateThrLock = new object();
@@ -569,7 +569,7 @@ namespace ConvolutionPlayer {
                     }
                     m_irFilePath = m_prevIrFile;
                     m_isSrcPreview = isSrcPreview;
-                    m_isNormalze = isNormalize;
+                    m_isNormalize = isNormalize;
 
                     progressBarProcess.Value = 0;
                     progressBarProcess.Minimum = 0;
@@ -720,8 +720,8 @@ namespace ConvolutionPlayer {
                     long crProcDstSmpl = (long)(this.m_prevAmw.NTotalSamples + this.m_irAmw.NTotalSamples);
                     long crProcWkSmpl = 0;
 
-                    Single[,] dumy = new Single[(int)m_irAmw.NTotalSamples, 2];
-                    Array.Clear(dumy, 0, dumy.Length);
+                    Single[,] dummy = new Single[(int)m_irAmw.NTotalSamples, 2];
+                    Array.Clear(dummy, 0, dummy.Length);
                     Single[,] pDstData = new Single[(int)(crProcDstSmpl + WIN_SIZE), 2];
                     Array.Clear(pDstData, 0, pDstData.Length);
 
@@ -730,11 +730,11 @@ namespace ConvolutionPlayer {
                         crProcSrcRemSmpl = (crProcDstSmpl < WIN_SIZE ? crProcDstSmpl : WIN_SIZE);
 
                         if (crRemSmpl > 0) {
-                            cv.crProc(info, (crRemSmpl > 0 ? crProcWrkData32 : dumy),
+                            cv.crProc(info, (crRemSmpl > 0 ? crProcWrkData32 : dummy),
                                 (crRemSmpl > 0 ? crProcSrcSmpl : 0),
                                 pDstData, crProcWkSmpl);
                         } else {
-                            cv.crProc(info, dumy, 0, pDstData, crProcWkSmpl);
+                            cv.crProc(info, dummy, 0, pDstData, crProcWkSmpl);
                         }
                         for (int ch = 0; ch < 2; ch++) {
                             for (int ix = 0; ix < crProcSrcRemSmpl; ix++) {
@@ -752,7 +752,7 @@ namespace ConvolutionPlayer {
 
                     cv.crTerm(ref info);
 
-                    Single normCoef = (m_isNormalze && normVal > 0) ? (1.0f / normVal) : 1;
+                    Single normCoef = (m_isNormalize && normVal > 0) ? (1.0f / normVal) : 1;
                     Single[,] pRetData32 = null;
                     if (this.m_prevAmw.Channels == 1) {
                         pRetData32 = new Single[(long)(this.m_prevAmw.NTotalSamples + this.m_irAmw.NTotalSamples), 1];

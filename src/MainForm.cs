@@ -225,7 +225,7 @@ namespace ConvolutionPlayer {
                             (waveType == WaveType.ORIGIN ? m_nSrcCh : m_nPrevCh));              // 実数
 
                     float[,] pDataBody = null; // 32Bit浮動小数配列
-                    PcmConverter(PcmCodec.IEEE_FLOAT, amw.TempWaveBodyData, (long)nSmpls, nCh, PcmCodec.IEEE_FLOAT, ref pDataBody);
+                    PcmConverter(PcmCodec.IEEE_FLOAT, amw.TempWaveBodyData, nSmpls, nCh, PcmCodec.IEEE_FLOAT, ref pDataBody);
 
                     int oldIX = -1;
                     float[] aMaxHRange = new float[nCh];
@@ -668,7 +668,7 @@ namespace ConvolutionPlayer {
                     this.m_irAmw = new AudioMicrosoftWav(m_irFilePath);
                     this.m_irAmw.CreateTempBodyMemory(AudioMicrosoftWav.Codec.IEEE_FLOAT, 32);
                     Single[,] irData = null;
-                    PcmConverter(PcmCodec.IEEE_FLOAT, m_irAmw.TempWaveBodyData, (long)m_irAmw.NTotalSamples,
+                    PcmConverter(PcmCodec.IEEE_FLOAT, m_irAmw.TempWaveBodyData, m_irAmw.NTotalSamples,
                         (int)m_irAmw.Channels, PcmCodec.IEEE_FLOAT, ref irData);
 
                     Convolution cv = new Convolution();
@@ -685,7 +685,7 @@ namespace ConvolutionPlayer {
                     this.m_prevAmw.CreateTempBodyMemory(AudioMicrosoftWav.Codec.IEEE_FLOAT, 32);
                     Single[,] prevData32 = null;
                     Single[,] crProcWrkData32 = null;
-                    PcmConverter(PcmCodec.IEEE_FLOAT, m_prevAmw.TempWaveBodyData, (long)m_prevAmw.NTotalSamples,
+                    PcmConverter(PcmCodec.IEEE_FLOAT, m_prevAmw.TempWaveBodyData, m_prevAmw.NTotalSamples,
                         (int)m_prevAmw.Channels, PcmCodec.IEEE_FLOAT, ref prevData32);
                     if (this.m_prevAmw.Channels == 1) {
                         crProcWrkData32 = new Single[this.m_prevAmw.NTotalSamples + this.m_irAmw.NTotalSamples, 2];
@@ -712,12 +712,12 @@ namespace ConvolutionPlayer {
 
 
                     Single normVal = 0;
-                    long stSmpl = (long)m_prevAmw.NTotalSamples;
+                    long stSmpl = m_prevAmw.NTotalSamples;
                     long crProcSrcSmpl = 0;
 
                     long crRemSmpl = 0;
                     long crProcSrcRemSmpl = 0;
-                    long crProcDstSmpl = (long)(this.m_prevAmw.NTotalSamples + this.m_irAmw.NTotalSamples);
+                    long crProcDstSmpl = this.m_prevAmw.NTotalSamples + this.m_irAmw.NTotalSamples;
                     long crProcWkSmpl = 0;
 
                     Single[,] dummy = new Single[(int)m_irAmw.NTotalSamples, 2];
@@ -743,7 +743,7 @@ namespace ConvolutionPlayer {
                                 normVal = (Math.Abs(pDstData[crProcWkSmpl + ix, ch]) > normVal ? Math.Abs(pDstData[crProcWkSmpl + ix, ch]) : normVal);
                             }
                         }
-                        crProcSrcSmpl += ((crProcSrcSmpl < (long)m_prevAmw.NTotalSamples) ? crRemSmpl : 0);
+                        crProcSrcSmpl += ((crProcSrcSmpl < m_prevAmw.NTotalSamples) ? crRemSmpl : 0);
                         crProcWkSmpl += crProcSrcRemSmpl;
 
                         stSmpl -= (stSmpl > crRemSmpl ? crRemSmpl : stSmpl);
@@ -755,16 +755,16 @@ namespace ConvolutionPlayer {
                     Single normCoef = (m_isNormalize && normVal > 0) ? (1.0f / normVal) : 1;
                     Single[,] pRetData32 = null;
                     if (this.m_prevAmw.Channels == 1) {
-                        pRetData32 = new Single[(long)(this.m_prevAmw.NTotalSamples + this.m_irAmw.NTotalSamples), 1];
+                        pRetData32 = new Single[this.m_prevAmw.NTotalSamples + this.m_irAmw.NTotalSamples, 1];
                         Array.Clear(pRetData32, 0, pRetData32.Length);
-                        for (long ix = 0; ix < (long)(this.m_prevAmw.NTotalSamples + this.m_irAmw.NTotalSamples); ix++) {
+                        for (long ix = 0; ix < this.m_prevAmw.NTotalSamples + this.m_irAmw.NTotalSamples; ix++) {
                             pRetData32[ix, 0] = pDstData[ix, 0] * normCoef;
                         }
                     } else {
-                        pRetData32 = new Single[(long)(this.m_prevAmw.NTotalSamples + this.m_irAmw.NTotalSamples), 2];
+                        pRetData32 = new Single[this.m_prevAmw.NTotalSamples + this.m_irAmw.NTotalSamples, 2];
                         Array.Clear(pRetData32, 0, pRetData32.Length);
                         for (int ch = 0; ch < 2; ch++) {
-                            for (long ix = 0; ix < (long)(this.m_prevAmw.NTotalSamples + this.m_irAmw.NTotalSamples); ix++) {
+                            for (long ix = 0; ix < this.m_prevAmw.NTotalSamples + this.m_irAmw.NTotalSamples; ix++) {
                                 pRetData32[ix, ch] = pDstData[ix, ch] * normCoef;
                             }
                         }
@@ -804,8 +804,8 @@ namespace ConvolutionPlayer {
                         outAmw.Instrument.m_lowVelocity = this.m_prevAmw.Instrument.m_lowVelocity;
                         outAmw.Instrument.m_highVelocity = this.m_prevAmw.Instrument.m_highVelocity;
 
-                        outAmw.AttachTempBodyMemory((uint)this.m_prevAmw.SampleRates,
-                            (uint)this.m_prevAmw.Channels,
+                        outAmw.AttachTempBodyMemory(this.m_prevAmw.SampleRates,
+                            this.m_prevAmw.Channels,
                             AudioMicrosoftWav.Codec.IEEE_FLOAT,
                             32,
                             pRetDataBody);
@@ -951,9 +951,9 @@ namespace ConvolutionPlayer {
                 m_mf.m_prevAmw.CreateTempBodyMemory(m_mf.m_prevAmw.WavCodec,
                                             m_mf.m_prevAmw.Bits);
 
-                playData.m_pData = Marshal.AllocHGlobal((int)m_mf.m_prevAmw.TempWaveBodyData.Length);
+                playData.m_pData = Marshal.AllocHGlobal(m_mf.m_prevAmw.TempWaveBodyData.Length);
 
-                Marshal.Copy(m_mf.m_prevAmw.TempWaveBodyData, 0, playData.m_pData, (int)m_mf.m_prevAmw.TempWaveBodyData.Length);
+                Marshal.Copy(m_mf.m_prevAmw.TempWaveBodyData, 0, playData.m_pData, m_mf.m_prevAmw.TempWaveBodyData.Length);
                 playData.m_nSmpls = (int)m_mf.m_prevAmw.NTotalSamples;
                 playData.m_nCh = (int)m_mf.m_prevAmw.Channels;
 

@@ -1082,18 +1082,18 @@ namespace ConvolutionPlayer {
                 // 高さの基準線矩形を描く
                 if (prevDstPath != "(No Select)") {
                     if (m_imageViewInfo.NPrevCh == 1) {
-                        g.DrawLine(m_aWavPen[2][0], m_imageViewInfo.m_drawRect.Width / 2 + 5,
+                        g.DrawLine(m_aWavPen[2][0], m_imageViewInfo.m_drawRect.Width / 2 + ImageViewInfo.PREV_LEFT_SPACE,
                             m_imageViewInfo.m_aHCenterWav[0][0],
-                            m_imageViewInfo.m_drawRect.Width / 2 + 5 + m_imageViewInfo.WAVE_WIDTH,
+                            m_imageViewInfo.m_drawRect.Width / 2 + ImageViewInfo.PREV_LEFT_SPACE + m_imageViewInfo.WAVE_WIDTH,
                             m_imageViewInfo.m_aHCenterWav[0][0]);
                     } else if (m_imageViewInfo.NPrevCh == 2) {
-                        g.DrawLine(m_aWavPen[2][0], m_imageViewInfo.m_drawRect.Width / 2 + 5,
+                        g.DrawLine(m_aWavPen[2][0], m_imageViewInfo.m_drawRect.Width / 2 + ImageViewInfo.PREV_LEFT_SPACE,
                             m_imageViewInfo.m_aHCenterWav[1][0],
-                            m_imageViewInfo.m_drawRect.Width / 2 + 5 + m_imageViewInfo.WAVE_WIDTH,
+                            m_imageViewInfo.m_drawRect.Width / 2 + ImageViewInfo.PREV_LEFT_SPACE + m_imageViewInfo.WAVE_WIDTH,
                             m_imageViewInfo.m_aHCenterWav[1][0]);
-                        g.DrawLine(m_aWavPen[2][1], m_imageViewInfo.m_drawRect.Width / 2 + 5,
+                        g.DrawLine(m_aWavPen[2][1], m_imageViewInfo.m_drawRect.Width / 2 + ImageViewInfo.PREV_LEFT_SPACE,
                             m_imageViewInfo.m_aHCenterWav[1][1],
-                            m_imageViewInfo.m_drawRect.Width / 2 + 5 + m_imageViewInfo.WAVE_WIDTH,
+                            m_imageViewInfo.m_drawRect.Width / 2 + ImageViewInfo.PREV_LEFT_SPACE + m_imageViewInfo.WAVE_WIDTH,
                             m_imageViewInfo.m_aHCenterWav[1][1]);
                     }
                 }
@@ -1101,18 +1101,18 @@ namespace ConvolutionPlayer {
                 // 高さの基準線矩形を描く
                 if (prevImgPath != "(No Select)") {
                     if (m_imageViewInfo.NCh == 1) {
-                        g.DrawLine(m_aWavPen[1][0], m_imageViewInfo.m_drawRect.Width / 2 + 5,
+                        g.DrawLine(m_aWavPen[1][0], m_imageViewInfo.m_drawRect.Width / 2 + ImageViewInfo.PREV_LEFT_SPACE,
                             m_imageViewInfo.m_aHCenterWav[0][0],
-                            m_imageViewInfo.m_drawRect.Width / 2 + 5 + m_imageViewInfo.WAVE_WIDTH,
+                            m_imageViewInfo.m_drawRect.Width / 2 + ImageViewInfo.PREV_LEFT_SPACE + m_imageViewInfo.WAVE_WIDTH,
                             m_imageViewInfo.m_aHCenterWav[0][0]);
                     } else if (m_imageViewInfo.NCh == 2) {
-                        g.DrawLine(m_aWavPen[1][0], m_imageViewInfo.m_drawRect.Width / 2 + 5,
+                        g.DrawLine(m_aWavPen[1][0], m_imageViewInfo.m_drawRect.Width / 2 + ImageViewInfo.PREV_LEFT_SPACE,
                             m_imageViewInfo.m_aHCenterWav[1][0],
-                            m_imageViewInfo.m_drawRect.Width / 2 + 5 + m_imageViewInfo.WAVE_WIDTH,
+                            m_imageViewInfo.m_drawRect.Width / 2 + ImageViewInfo.PREV_LEFT_SPACE + m_imageViewInfo.WAVE_WIDTH,
                             m_imageViewInfo.m_aHCenterWav[1][0]);
-                        g.DrawLine(m_aWavPen[1][1], m_imageViewInfo.m_drawRect.Width / 2 + 5,
+                        g.DrawLine(m_aWavPen[1][1], m_imageViewInfo.m_drawRect.Width / 2 + ImageViewInfo.PREV_LEFT_SPACE,
                             m_imageViewInfo.m_aHCenterWav[1][1],
-                            m_imageViewInfo.m_drawRect.Width / 2 + 5 + m_imageViewInfo.WAVE_WIDTH,
+                            m_imageViewInfo.m_drawRect.Width / 2 + ImageViewInfo.PREV_LEFT_SPACE + m_imageViewInfo.WAVE_WIDTH,
                             m_imageViewInfo.m_aHCenterWav[1][1]);
                     }
                 }
